@@ -612,13 +612,13 @@ namespace SoldeVex.Core.MailUtility
 			if (mailEngine.Equals(MailEngine.EXCHANGE))
 			{
                 Log.Info("SendMailExchange");
-                SendMailExchange(to, subject, body, fileAttachedName, fileAttachedContents);
+                _result = SendMailExchange(to, subject, body, fileAttachedName, fileAttachedContents);
 			}
 			else
 			{
 
                 Log.Info("SendMailSmtp");
-                SendMailSmtp(mailFrom, to, "", subject, body,
+                _result = SendMailSmtp(mailFrom, to, "", subject, body,
                         mailHost, mailFrom, mailPass,
                         mailPort, mailSslEnable,
                         mailTimeout, mailDomain, mailSecurityProtocol, fileAttachedName, fileAttachedContents);
@@ -684,13 +684,13 @@ namespace SoldeVex.Core.MailUtility
             if (mailEngine.Equals(MailEngine.EXCHANGE))
             {
                 Log.Info("SendMailExchange");
-                SendMailExchange(to, subject, body);
+                _result = SendMailExchange(to, subject, body);
             }
             else
             {
 
                 Log.Info("SendMailSmtpAsync");
-                SendMailSmtpAsync(mailFrom, to, "", subject, body,
+                _result = SendMailSmtpAsync(mailFrom, to, "", subject, body,
                         mailHost, mailFrom, mailPass,
                         mailPort, mailSslEnable,
                         mailTimeout, mailDomain, mailSecurityProtocol, token);
