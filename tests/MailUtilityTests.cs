@@ -96,17 +96,18 @@ namespace SoldeVex.Core.MailUtility.Tests
         }
 
         [Fact]
-        public void SendMailAsync_RaisesSendMailCompletedWithTheToken()
+        public async Task SendMailAsync_RaisesSendMailCompletedWithTheToken()
         {
             var mailUtility = new MailUtility(dbaccess);
             var completed = new TaskCompletionSource<AsyncCompletedEventArgs>();
-            mailUtility.SendMailCompleted += (sender, e) => completed.TrySetResult(e);
+            mailUtility.SendMailCompleted += (sender, args) => completed.TrySetResult(args);
 
             Assert.True(mailUtility.SendMailAsync("staff@example.com", "Payslip", "Hello", "token-1"));
 
-            Assert.True(completed.Task.Wait(10000));
-            Assert.Null(completed.Task.Result.Error);
-            Assert.Equal("token-1", completed.Task.Result.UserState);
+            Assert.Same(completed.Task, await Task.WhenAny(completed.Task, Task.Delay(10000)));
+            var e = await completed.Task;
+            Assert.Null(e.Error);
+            Assert.Equal("token-1", e.UserState);
             Assert.Equal(1, smtp.ReceivedEmailCount);
         }
 
