@@ -8,9 +8,8 @@ if ! dpkg -s mariadb-server >/dev/null 2>&1; then
     apt-get install -y mariadb-server
 fi
 mariadb-admin ping >/dev/null 2>&1 || service mariadb start
+mariadb -e "CREATE USER IF NOT EXISTS 'mail'@'localhost' IDENTIFIED BY 'mail';"
 for db in mailutility mailutility_test; do
-    mariadb -e "CREATE DATABASE IF NOT EXISTS $db;
-        CREATE USER IF NOT EXISTS 'mail'@'localhost' IDENTIFIED BY 'mail';
-        GRANT ALL ON $db.* TO 'mail'@'localhost';"
+    mariadb -e "CREATE DATABASE IF NOT EXISTS $db; GRANT ALL ON $db.* TO 'mail'@'localhost';"
     mariadb "$db" < src/schema.sql
 done

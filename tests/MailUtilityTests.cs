@@ -53,6 +53,7 @@ namespace SoldeVex.Core.MailUtility.Tests
                 Set("SmtpSslEnabled" + suffix, "false");
                 Set("SmtpTimeout" + suffix, "10000");
             }
+            // Another company's settings, which LoadDbConfiguration("00000", "") must not read.
             Set("SmtpUser", "other@example.com", "00001");
         }
 
