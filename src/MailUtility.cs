@@ -381,7 +381,7 @@ namespace SoldeVex.Core.MailUtility
                     if (smtp_security_protocol.ToLower() == "tls")
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
                     else
-                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 }
 
                 ServicePointManager.ServerCertificateValidationCallback =
@@ -499,7 +499,7 @@ namespace SoldeVex.Core.MailUtility
                     if (smtp_security_protocol.ToLower() == "tls")
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
                     else
-                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 }
 
                 ServicePointManager.ServerCertificateValidationCallback =

@@ -169,6 +169,15 @@ namespace SoldeVex.Core.MailUtility.Tests
         }
 
         [Fact]
+        public void SendMail_WithAnSslSecurityProtocol_Sends()
+        {
+            Set("SmtpSecurityProtocol", "ssl");
+
+            Assert.True(new MailUtility(dbaccess).SendMail("staff@example.com", "Payslip", "Hello"));
+            Assert.Equal(1, smtp.ReceivedEmailCount);
+        }
+
+        [Fact]
         public void OnValidationCallback_AcceptsOnlyCertificatesWithoutPolicyErrors()
         {
             Assert.True(MailUtility.OnValidationCallback(null, null, null, SslPolicyErrors.None));
