@@ -107,14 +107,18 @@ namespace SoldeVex.Core.MailUtility
                                     .Select(a => a.value)
                                     .FirstOrDefault();
 
-                    if (!int.TryParse(strmailtimeout, out this.mailTimeout))
+                    if (!int.TryParse(strmailtimeout, out var timeout))
                         Log.Error("SmtpTimeout:" + strmailtimeout + " is't valid int");
+                    else
+                        this.mailTimeout = timeout;
 
                     if (!bool.TryParse(strmailsslenable, out this.mailSslEnable))
                         Log.Error("SmtpSslEnabled:" + strmailsslenable + " is't valid bool");
 
-                    if (!int.TryParse(strmailport, out this.mailPort))
+                    if (!int.TryParse(strmailport, out var port))
                         Log.Error("SmtpPort:" + strmailport + " is't valid int");
+                    else
+                        this.mailPort = port;
                 }
 
                 if (bool.TryParse(strmailPassEncEnable, out this.mailPassEncEnable))
@@ -205,14 +209,18 @@ namespace SoldeVex.Core.MailUtility
                                     .Select(a => a.value)
                                     .FirstOrDefault();
 
-                    if (!int.TryParse(strmailtimeout, out this.mailTimeout))
+                    if (!int.TryParse(strmailtimeout, out var timeout))
                         Log.Error("SmtpTimeout2:" + strmailtimeout + " is't valid int");
+                    else
+                        this.mailTimeout = timeout;
 
                     if (!bool.TryParse(strmailsslenable, out this.mailSslEnable))
                         Log.Error("SmtpSslEnabled2:" + strmailsslenable + " is't valid bool");
 
-                    if (!int.TryParse(strmailport, out this.mailPort))
+                    if (!int.TryParse(strmailport, out var port))
                         Log.Error("SmtpPort2:" + strmailport + " is't valid int");
+                    else
+                        this.mailPort = port;
                 }
 
                 if (bool.TryParse(strmailPassEncEnable, out this.mailPassEncEnable))

@@ -178,6 +178,17 @@ namespace SoldeVex.Core.MailUtility.Tests
         }
 
         [Fact]
+        public void SendMail_WithoutTimeoutOrPort_KeepsTheirDefaults()
+        {
+            Execute("DELETE FROM AppConfiguration WHERE Name = @name", new DBParameter("@name", "SmtpTimeout"));
+            Assert.True(new MailUtility(dbaccess).SendMail("staff@example.com", "Payslip", "Hello"));
+
+            Execute("DELETE FROM AppConfiguration WHERE Name = @name", new DBParameter("@name", "SmtpPort"));
+            new MailUtility(dbaccess).SendMail("staff@example.com", "Payslip", "Hello");
+            Assert.Contains(LogLines.GetEvents(), e => e.RenderedMessage == "Port                   :25");
+        }
+
+        [Fact]
         public void OnValidationCallback_AcceptsOnlyCertificatesWithoutPolicyErrors()
         {
             Assert.True(MailUtility.OnValidationCallback(null, null, null, SslPolicyErrors.None));
