@@ -378,7 +378,7 @@ namespace SoldeVex.Core.MailUtility
                     Timeout = smtp_timeout
                 };
 
-                smtp.Credentials = new NetworkCredential(smtp_user, smtp_password);
+                smtp.Credentials = new NetworkCredential(smtp_user, smtp_password, smtp_domain);
                 smtp.Host = smtphost;
                 smtp.Port = smtp_port;
                 smtp.EnableSsl = enablessl;
@@ -496,7 +496,7 @@ namespace SoldeVex.Core.MailUtility
                     Timeout = smtp_timeout
                 };
 
-                smtp.Credentials = new NetworkCredential(smtp_user, smtp_password);
+                smtp.Credentials = new NetworkCredential(smtp_user, smtp_password, smtp_domain);
                 smtp.Host = smtphost;
                 smtp.Port = smtp_port;
                 smtp.EnableSsl = enablessl;

@@ -169,12 +169,14 @@ namespace SoldeVex.Core.MailUtility.Tests
         }
 
         [Fact]
-        public void SendMail_WithAnSslSecurityProtocol_Sends()
+        public void SendMail_WithAnSslSecurityProtocolAndADomain_SendsWithTheDomainCredential()
         {
             Set("SmtpSecurityProtocol", "ssl");
+            Set("SmtpDomain", "CORP");
 
             Assert.True(new MailUtility(dbaccess).SendMail("staff@example.com", "Payslip", "Hello"));
             Assert.Equal(1, smtp.ReceivedEmailCount);
+            Assert.Contains(LogLines.GetEvents(), e => e.RenderedMessage == "            Domain     :CORP");
         }
 
         [Fact]
