@@ -338,9 +338,11 @@ namespace SoldeVex.Core.MailUtility
                                   int smtp_timeout, string smtp_domain, string smtp_security_protocol, string fileAttachedName, byte[] fileAttachedContents)
         {
             bool result = false;
+            MailMessage mail = null;
+            SmtpClient smtp = null;
             try
             {
-                MailMessage mail = new MailMessage();
+                mail = new MailMessage();
                 mail.From = new MailAddress(from);
                 MailAddressCollection mailTo = new MailAddressCollection();
                 var sTo = to.Split(new string[] { "," }, System.StringSplitOptions.RemoveEmptyEntries);
@@ -369,7 +371,7 @@ namespace SoldeVex.Core.MailUtility
                     mail.Attachments.Add(attachment);
                 }
 
-                SmtpClient smtp = new SmtpClient
+                smtp = new SmtpClient
                 {
                     Credentials = !string.IsNullOrWhiteSpace(smtp_domain) ?
                             new NetworkCredential(from, smtp_password, smtp_domain) :
@@ -431,6 +433,11 @@ namespace SoldeVex.Core.MailUtility
             {
                 var s = ex.InnerException != null ? ex.Message + "\n" + ex.InnerException : ex.Message + "\n" + ex.StackTrace;
                 Log.Error(s);
+            }
+            finally
+            {
+                smtp?.Dispose();
+                mail?.Dispose();
             }
 
             return result;
@@ -543,6 +550,7 @@ namespace SoldeVex.Core.MailUtility
                     smtp.SendCompleted += new System.Net.Mail.SendCompletedEventHandler(SendCompletedCallback);
                 else
                     smtp.SendCompleted += new System.Net.Mail.SendCompletedEventHandler(this.SendMailCompleted);
+                smtp.SendCompleted += (sender, e) => { smtp.Dispose(); mail.Dispose(); };
 
                 smtp.SendAsync(mail, token);
 
