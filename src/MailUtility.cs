@@ -602,13 +602,13 @@ namespace SoldeVex.Core.MailUtility
             var errMsg2 = string.Empty;
             var listdict2 = dbaccess.ExecuteToDictionary(inputParameters2, ref outputParameters2, false, sql2.ToString(), ref errMsg2);
             Log.Info("Email To : " + to);
-            string cccc = string.Empty;
+            string emailCC = string.Empty;
             if (listdict2.Count() > 0)
             {
-                cccc = listdict2.FirstOrDefault()["EmailCC"].ToString();
-                Log.Info("EmailCC: " + cccc);
+                emailCC = listdict2.FirstOrDefault()["EmailCC"].ToString();
+                Log.Info("EmailCC: " + emailCC);
             }
-            var keepEmails = cccc
+            var keepEmails = emailCC
             .Split(',')
             .Select(x => x.Trim())                // <- Trim dulu
             .Where(x => !string.IsNullOrWhiteSpace(x)) // <- jaga-jaga hapus kosong
@@ -674,13 +674,13 @@ namespace SoldeVex.Core.MailUtility
             var errMsg2 = string.Empty;
             var listdict2 = dbaccess.ExecuteToDictionary(inputParameters2, ref outputParameters2, false, sql2.ToString(), ref errMsg2);
             Log.Info("Email To : " + to);
-            string cccc = string.Empty;
+            string emailCC = string.Empty;
             if (listdict2.Count() > 0)
             {
-                cccc = listdict2.FirstOrDefault()["EmailCC"].ToString();
-                Log.Info("EmailCC: " + cccc);
+                emailCC = listdict2.FirstOrDefault()["EmailCC"].ToString();
+                Log.Info("EmailCC: " + emailCC);
             }
-            var keepEmails = cccc
+            var keepEmails = emailCC
             .Split(',')
             .Select(x => x.Trim())                // <- Trim dulu
             .Where(x => !string.IsNullOrWhiteSpace(x)) // <- jaga-jaga hapus kosong
