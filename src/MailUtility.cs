@@ -283,7 +283,6 @@ namespace SoldeVex.Core.MailUtility
                 EmailMessage message = new EmailMessage(service);
                 message.Subject = subject;
                 message.Body = body;
-                MailAddressCollection mailTo = new MailAddressCollection();
                 var sTo = to.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
 
                 foreach (var s in sTo)
@@ -344,7 +343,6 @@ namespace SoldeVex.Core.MailUtility
             {
                 mail = new MailMessage();
                 mail.From = new MailAddress(from);
-                MailAddressCollection mailTo = new MailAddressCollection();
                 var sTo = to.Split(new string[] { "," }, System.StringSplitOptions.RemoveEmptyEntries);
 
                 foreach (var s in sTo)
@@ -352,7 +350,6 @@ namespace SoldeVex.Core.MailUtility
                     mail.To.Add(new MailAddress(s));
                 }
 
-                MailAddressCollection mailCC = new MailAddressCollection();
                 var sCC = cc.Split(new string[] { "," }, System.StringSplitOptions.RemoveEmptyEntries);
 
                 foreach (var s in sCC)
@@ -444,7 +441,6 @@ namespace SoldeVex.Core.MailUtility
         }
         private void SendCompletedCallback(Object sender, AsyncCompletedEventArgs e)
         {
-            var client = (SmtpClient)sender;
             var token = (string)e.UserState;
             
             if (e.Cancelled)
@@ -474,7 +470,6 @@ namespace SoldeVex.Core.MailUtility
             {
                 MailMessage mail = new MailMessage();
                 mail.From = new MailAddress(from);
-                MailAddressCollection mailTo = new MailAddressCollection();
                 var sTo = to.Split(new string[] { "," }, System.StringSplitOptions.RemoveEmptyEntries);
 
                 foreach (var s in sTo)
@@ -482,7 +477,6 @@ namespace SoldeVex.Core.MailUtility
                     mail.To.Add(new MailAddress(s));
                 }
 
-                MailAddressCollection mailCC = new MailAddressCollection();
                 var sCC = cc.Split(new string[] { "," }, System.StringSplitOptions.RemoveEmptyEntries);
 
                 foreach (var s in sCC)
@@ -582,7 +576,7 @@ namespace SoldeVex.Core.MailUtility
             DBParameter[] outputParameters = new DBParameter[] { };
             var errMsg = string.Empty;
             Log.Info("Async String" + sql);
-            var listdict = dbaccess.ExecuteToDictionary(inputParameters, ref outputParameters, false, sql.ToString(), ref errMsg);
+            var listdict = dbaccess.ExecuteToDictionary(inputParameters, ref outputParameters, false, sql, ref errMsg);
             Log.Info("Async Get EmpID" + listdict);
             if (listdict.Count() > 0)
 			{
@@ -600,7 +594,7 @@ namespace SoldeVex.Core.MailUtility
             DBParameter[] inputParameters2 = new DBParameter[] { };
             DBParameter[] outputParameters2 = new DBParameter[] { };
             var errMsg2 = string.Empty;
-            var listdict2 = dbaccess.ExecuteToDictionary(inputParameters2, ref outputParameters2, false, sql2.ToString(), ref errMsg2);
+            var listdict2 = dbaccess.ExecuteToDictionary(inputParameters2, ref outputParameters2, false, sql2, ref errMsg2);
             Log.Info("Email To : " + to);
             string emailCC = string.Empty;
             if (listdict2.Count() > 0)
@@ -654,7 +648,7 @@ namespace SoldeVex.Core.MailUtility
             DBParameter[] outputParameters = new DBParameter[] { };
             var errMsg = string.Empty;
             Log.Info("Async String" + sql);
-            var listdict = dbaccess.ExecuteToDictionary(inputParameters, ref outputParameters, false, sql.ToString(), ref errMsg);
+            var listdict = dbaccess.ExecuteToDictionary(inputParameters, ref outputParameters, false, sql, ref errMsg);
             Log.Info("Async Get EmpID" + listdict);
             if (listdict.Count() > 0)
             {
@@ -672,7 +666,7 @@ namespace SoldeVex.Core.MailUtility
             DBParameter[] inputParameters2 = new DBParameter[] { };
             DBParameter[] outputParameters2 = new DBParameter[] { };
             var errMsg2 = string.Empty;
-            var listdict2 = dbaccess.ExecuteToDictionary(inputParameters2, ref outputParameters2, false, sql2.ToString(), ref errMsg2);
+            var listdict2 = dbaccess.ExecuteToDictionary(inputParameters2, ref outputParameters2, false, sql2, ref errMsg2);
             Log.Info("Email To : " + to);
             string emailCC = string.Empty;
             if (listdict2.Count() > 0)
